@@ -1,6 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,7 +28,7 @@ namespace SolneNia.Tests
             Console.SetOut(output);
             try
             {
-                Host.Run(new StringReader(string.Join("\n", lines)));
+                Host.Run(new StringReader(string.Join("\n", lines) + "\n"));
             }
             finally
             {
@@ -32,5 +36,23 @@ namespace SolneNia.Tests
             }
             return output.ToString();
         }
+
+        /// <summary>The one top-level object with that name, hidden or not.</summary>
+        public static RhinoObject Named(this RhinoDoc doc, string name) =>
+            doc.Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true }).Single(o => o.Attributes.Name == name);
+
+        /// <summary>A box as (x,y,z)-(x,y,z), rounded to 4 decimals.</summary>
+        public static string Text(this BoundingBox box)
+        {
+            string F(double v) => (Math.Round(v, 4) + 0.0).ToString(CultureInfo.InvariantCulture);
+            return $"({F(box.Min.X)},{F(box.Min.Y)},{F(box.Min.Z)})-({F(box.Max.X)},{F(box.Max.Y)},{F(box.Max.Z)})";
+        }
+
+        /// <summary>The box of a definition's first member where the instance places it.</summary>
+        public static string FirstMemberBox(this InstanceObject instance) =>
+            instance.InstanceDefinition.GetObjects()[0].Geometry.GetBoundingBox(instance.InstanceXform).Text();
+
+        public static string[] SelectedNames(this RhinoDoc doc) =>
+            doc.Objects.GetSelectedObjects(false, false).Select(o => o.Attributes.Name).OrderBy(n => n).ToArray();
     }
 }

@@ -203,6 +203,9 @@ public class BlockRefLinkCommand : Command
             if (obj is InstanceObject nestedInstance && nestedInstance.InstanceDefinition != null)
             {
                 AddDefinitionToFile(doc, nestedInstance.InstanceDefinition, file, usedDefs);
+                // The file gives the nested definition a new id, so the reference is pointed at it.
+                var nestedInFile = file.AllInstanceDefinitions.FindName(nestedInstance.InstanceDefinition.Name);
+                if (nestedInFile != null) geoms[geoms.Count - 1] = new InstanceReferenceGeometry(nestedInFile.Id, nestedInstance.InstanceXform);
             }
         }
         

@@ -55,8 +55,6 @@ namespace Rhino.PlugIns
 {
     public enum LoadReturnCode
     {
-        ErrorNoDialog = -1,
-        ErrorShowDialog = 0,
         Success = 1,
     }
 

@@ -100,7 +100,7 @@ namespace Rhino.DocObjects
         readonly RhinoDoc _doc;
         readonly Guid _id;
 
-        public ObjRef(RhinoObject rhinoObject)
+        internal ObjRef(RhinoObject rhinoObject)
         {
             _doc = rhinoObject.Document;
             _id = rhinoObject.Id;

@@ -95,7 +95,8 @@ namespace Rhino
                 RhinoDoc.ActiveDoc.Objects.UnselectAll();
                 return true;
             }
-            if (line.Length == 0 || Panels.ChooseMenuItem(line)) return line.Length > 0;
+            if (line.Length == 0) return false;
+            if (Panels.ChooseMenuItem(line)) return true;
             var words = line.Split(new[] { ' ' }, 2);
             string name = words[0].TrimStart('-');
             if (!Commands.TryGetValue(name, out var command))
@@ -114,9 +115,10 @@ namespace Rhino
         internal static string ReadLine(string prompt)
         {
             Console.Write(prompt);
-            string line = Pending.Count > 0 ? Pending.Dequeue() : _input.ReadLine();
-            // A person at a terminal sees what they type; piped answers are shown after the prompt.
-            if (_input != Console.In || Console.IsInputRedirected) Console.WriteLine(line ?? "");
+            bool pending = Pending.Count > 0;
+            string line = pending ? Pending.Dequeue() : _input.ReadLine();
+            // A person at a terminal sees what they type; other answers are shown after the prompt.
+            if (pending || _input != Console.In || Console.IsInputRedirected) Console.WriteLine(line ?? "");
             return line;
         }
 

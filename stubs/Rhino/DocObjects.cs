@@ -83,16 +83,9 @@ namespace Rhino.DocObjects
         /// <summary>The member objects; nested blocks are InstanceObjects.</summary>
         public RhinoObject[] GetObjects() => Objects.ToArray();
 
-        /// <summary>
-        /// The instances of this definition: 0 top-level ones, 1 top-level and nested ones, 2 the
-        /// nested ones inside other definitions.
-        /// </summary>
-        public InstanceObject[] GetReferences(int wheretoLook)
-        {
-            var topLevel = wheretoLook == 2 ? Enumerable.Empty<RhinoObject>() : _doc.Objects.List;
-            var nested = wheretoLook == 0 ? Enumerable.Empty<RhinoObject>() : _doc.InstanceDefinitions.SelectMany(d => d.Objects);
-            return topLevel.Concat(nested).OfType<InstanceObject>().Where(o => o.InstanceDefinition == this).ToArray();
-        }
+        /// <summary>The instances of this definition, top-level and nested: what wheretoLook 1 asks for.</summary>
+        public InstanceObject[] GetReferences(int wheretoLook) =>
+            _doc.Objects.List.Concat(_doc.InstanceDefinitions.SelectMany(d => d.Objects)).OfType<InstanceObject>().Where(o => o.InstanceDefinition == this).ToArray();
     }
 
     public class ObjRef

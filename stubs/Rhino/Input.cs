@@ -52,9 +52,11 @@ namespace Rhino.Input.Custom
         string _prompt = "";
         readonly List<(string Name, string Value, OptionToggle Toggle)> _options = new List<(string, string, OptionToggle)>();
         CommandLineOption _option;
+        bool _acceptNothing;
         private protected GetResult _result = GetResult.NoResult;
 
         public void SetCommandPrompt(string prompt) => _prompt = prompt;
+        public void AcceptNothing(bool enable) => _acceptNothing = enable;
 
         public int AddOption(string englishOption) => AddOption(englishOption, null);
 
@@ -84,7 +86,8 @@ namespace Rhino.Input.Custom
         /// <summary>
         /// Reads answers until one is taken: Cancel or the end of input, an option's name (a toggle
         /// flips), or whatever <paramref name="parse"/> accepts; it gets the trimmed line, empty for
-        /// Enter, and returns NoResult to ask again.
+        /// Enter, and returns NoResult to ask again. As in Rhino, Nothing without AcceptNothing(true)
+        /// is a cancel.
         /// </summary>
         internal GetResult Ask(Func<string, GetResult> parse)
         {
@@ -105,6 +108,7 @@ namespace Rhino.Input.Custom
                 }
 
                 var result = parse(line);
+                if (result == GetResult.Nothing && !_acceptNothing) result = GetResult.Cancel;
                 if (result != GetResult.NoResult) return _result = result;
             }
         }
@@ -187,9 +191,6 @@ namespace Rhino.Input.Custom
 
     public class GetOption : GetBaseClass
     {
-        // Enter always gives Nothing on the stand-in's command line.
-        public void AcceptNothing(bool enable) { }
-
         public GetResult Get() => Ask(answer => answer.Length == 0 ? GetResult.Nothing : GetResult.NoResult);
     }
 

@@ -230,11 +230,19 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
 
-        /// <summary>Links a definition to a file that exists, which makes it a reference.</summary>
+        /// <summary>
+        /// Links a definition to a file that exists, which makes it a reference. Linked, it takes the
+        /// file's top-level model objects; a block among them is the document's definition of that name.
+        /// </summary>
         public bool ModifySourceArchive(int idefIndex, string sourceArchive, InstanceDefinitionUpdateType updateType, bool quiet)
         {
             var def = this[idefIndex];
             if (def == null || !File.Exists(sourceArchive)) return false;
+            if (updateType == InstanceDefinitionUpdateType.Linked)
+                using (var file = File3dm.Read(sourceArchive))
+                    def.Objects = file.Objects.Where(o => !o.Attributes.IsInstanceDefinitionObject).Select(o => RhinoObject.Create(_doc, Guid.NewGuid(),
+                        o.Geometry is InstanceReferenceGeometry nested ? new InstanceReferenceGeometry(Find(file.AllInstanceDefinitions.First(d => d.Id == nested.ParentIdefId).Name).Id, nested.Xform) : o.Geometry,
+                        o.Attributes)).ToList();
             def.SourceArchive = sourceArchive;
             def.UpdateType = updateType;
             def.IsReference = true;

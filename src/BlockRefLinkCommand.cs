@@ -43,6 +43,7 @@ public class BlockRefLinkCommand : Command
         
         GetOption goOptions = new GetOption();
         goOptions.SetCommandPrompt("Export Options");
+        goOptions.AcceptNothing(true);
         goOptions.AddOptionToggle("Hierarchy", ref optHierarchy);
         goOptions.AddOptionToggle("Link", ref optLink);
         
@@ -140,9 +141,18 @@ public class BlockRefLinkCommand : Command
              try
              {
                  // Step A: Export INCLUDING all dependencies as a standalone file
-                 var fileToExport = new File3dm();
+                 using var fileToExport = new File3dm();
                  var usedDefs = new HashSet<Guid>();
                  AddDefinitionToFile(doc, def, fileToExport, usedDefs);
+                 // A linked block takes the file's top-level model objects, not its definitions, so
+                 // the block's own objects are written as model objects too.
+                 var defInFile = fileToExport.AllInstanceDefinitions.FindName(def.Name);
+                 foreach (var member in defInFile.GetObjectIds().Select(fileToExport.Objects.FindId).ToList())
+                 {
+                     var attributes = member.Attributes.Duplicate();
+                     attributes.Mode = ObjectMode.Normal;
+                     fileToExport.Objects.Add(member.Geometry, attributes);
+                 }
                  
                  var options = new File3dmWriteOptions();
                  fileToExport.Write(filePath, options);

@@ -67,6 +67,7 @@ namespace SolneNia
 
                 var gOption = new GetOption();
                 gOption.SetCommandPrompt("Configure block rename options");
+                gOption.AcceptNothing(true);
                 int idxPrefix = gOption.AddOption("Prefix", $"Current: {customPrefix}");
                 int idxLengthX = gOption.AddOption("ToggleLengthX", $"Current: {includeLengthX}");
                 int idxWidthY = gOption.AddOption("ToggleWidthY", $"Current: {includeWidthY}");

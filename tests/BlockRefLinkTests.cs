@@ -61,6 +61,9 @@ namespace SolneNia.Tests
                 Assert.True(def.IsReference);
                 Assert.Equal(Path.Combine(folder, name + ".3dm"), def.SourceArchive);
             });
+            // Linked, each block shows its file's model objects, so it keeps its geometry.
+            Assert.Equal("(-10,-6,7)-(10,6,8)", ((InstanceObject)doc.Named("table1")).FirstMemberBox());
+            Assert.Equal(5, doc.InstanceDefinitions.Find("Table").GetObjects().Length);
 
             Assert.Contains("Cannot modify referenced or null definition.", StandIn.Type("ChangeBlockOrigin", "table1"));
         }

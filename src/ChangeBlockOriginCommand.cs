@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
@@ -151,8 +152,20 @@ namespace SolneNia
                 
                 // NewXform = OldXform * CorrectionInverse.
                 
+                // A nested reference is no document object and cannot be deleted, so it is not
+                // re-added here: the definitions that hold one are rewritten below.
+                if (!doc.Objects.Delete(instRef, true)) continue;
                 doc.Objects.AddInstanceObject(idef.Index, newXform, attrs);
-                doc.Objects.Delete(instRef, true);
+            }
+
+            // Each definition holding nested references is rewritten once, with them corrected.
+            foreach (var parent in doc.InstanceDefinitions.ToList())
+            {
+                var members = parent.GetObjects();
+                if (!members.Any(m => m is InstanceObject nested && nested.InstanceDefinition?.Index == idef.Index)) continue;
+                var parentGeoms = members.Select(m => m is InstanceObject nested && nested.InstanceDefinition?.Index == idef.Index
+                    ? new InstanceReferenceGeometry(idef.Id, nested.InstanceXform * correctionInv) : m.Geometry.Duplicate());
+                doc.InstanceDefinitions.ModifyGeometry(parent.Index, parentGeoms.ToList(), members.Select(m => m.Attributes.Duplicate()).ToList());
             }
 
             doc.Views.Redraw();

@@ -189,6 +189,20 @@ namespace SolneNia.Tests
         }
 
         [Fact]
+        public void ChangeBlockOriginCorrectsNestedReferencesInTheirDefinition()
+        {
+            var doc = StandIn.Start();
+            var leg = doc.Objects.AddInstanceObject(doc.InstanceDefinitions.Find("Leg").Index, Transform.Translation(40, 40, 0));
+            int count = doc.Objects.Count();
+
+            StandIn.Type("ChangeBlockOrigin", leg.ToString(), "40,40,7", "41,40,7", "40,41,7");
+
+            Assert.Equal(count, doc.Objects.Count());
+            var table = doc.InstanceDefinitions.Find("Table").GetObjects();
+            Assert.Equal("(8.5,4.5,0)-(9.5,5.5,7)", ((InstanceObject)table[1]).FirstMemberBox());
+        }
+
+        [Fact]
         public void InsertBlockSimpleFailsWithNoBlockChosen()
         {
             var doc = StandIn.Start();

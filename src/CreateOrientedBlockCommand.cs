@@ -76,9 +76,14 @@ namespace SolneNia
                 gp3.DrawLineFromPoint(origin, true);
                 if (gp3.Get() != GetResult.Point) return Result.Cancel; // Abort command
                 Vector3d yAxis = gp3.Point() - origin;
-                // Parallel or zero axes give an invalid plane; no check follows, so the geometry
-                // is moved by whatever PlaneToPlane returns.
+                // Parallel or zero axes give an invalid plane, which stops the command before
+                // anything is changed.
                 plane = new Plane(origin, xAxis, yAxis);
+                if (!plane.IsValid)
+                {
+                    RhinoApp.WriteLine("X and Y directions must not be parallel or zero.");
+                    return Result.Failure;
+                }
             }
 
             // 3. Block Name

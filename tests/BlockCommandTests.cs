@@ -163,7 +163,7 @@ namespace SolneNia.Tests
         }
 
         [Fact]
-        public void CreateOrientedBlockRefusesANameInUse()
+        public void CreateOrientedBlockRefusesANameInUseOrParallelAxes()
         {
             var doc = StandIn.Start();
 
@@ -172,6 +172,11 @@ namespace SolneNia.Tests
             Assert.Contains("Block definition with that name already exists.", output);
             Assert.Equal(3, doc.InstanceDefinitions.Count());
             Assert.NotNull(doc.Named("rail1"));
+
+            StandIn.Type("CreateOrientedBlock", "rail1 rail2", "0,-20,0", "10,-20,0", "5,-20,0", "Rails");
+
+            Assert.Equal(3, doc.InstanceDefinitions.Count());
+            Assert.Equal("(0,-22,0)-(10,-22,0)", doc.Named("rail2").Geometry.GetBoundingBox(true).Text());
         }
 
         [Fact]

@@ -338,8 +338,10 @@ namespace SolneNia
 
         private static void RefreshProxiesForDefinition(RhinoDoc doc, int defIndex, Guid excludeInstanceId)
         {
-             // Proxies of this definition that belong to other instances
-             var proxiesToRemove = _proxyMap.Where(kvp => kvp.Value.DefinitionIndex == defIndex && kvp.Value.OriginalInstanceId != excludeInstanceId).ToList();
+             // Proxies of this definition that belong to other instances; an instance whose own
+             // edit is still queued keeps its proxies, or that edit would find no proxy and be lost.
+             var proxiesToRemove = _proxyMap.Where(kvp => kvp.Value.DefinitionIndex == defIndex && kvp.Value.OriginalInstanceId != excludeInstanceId
+                 && !_pendingUpdates.Any(u => u.Data.OriginalInstanceId == kvp.Value.OriginalInstanceId)).ToList();
              // Collected before deletion so each affected instance is rebuilt once, even if it had
              // several proxies.
              var originalIds = proxiesToRemove.Select(kvp => kvp.Value.OriginalInstanceId).Distinct().ToList();

@@ -67,5 +67,18 @@ namespace SolneNia.Tests
             Assert.NotNull(ProxyAt(doc, "(24.5,9.5,0)-(25.5,10.5,7)"));
             StandIn.Type("BlockEditMode");
         }
+
+        [Fact]
+        public void EditsOnTwoInstancesBeforeIdleAreBothKept()
+        {
+            var doc = StandIn.Start();
+            StandIn.Type("BlockEditMode");
+
+            StandIn.Type("Move", ProxyAt(doc, "(-10,-6,7)-(10,6,8)").Id + " " + ProxyAt(doc, "(24.5,8.5,0)-(25.5,9.5,7)").Id, "0,0,0", "0,0,1");
+
+            Assert.Equal("(-10,-6,8)-(10,6,9)", MemberBox(doc, "Table"));
+            Assert.Equal(Transform.Translation(9, 5, 1), doc.InstanceDefinitions.Find("Table").GetObjects().OfType<InstanceObject>().First().InstanceXform);
+            StandIn.Type("BlockEditMode");
+        }
     }
 }

@@ -53,6 +53,8 @@ namespace SolneNia
         /// </summary>
         private static bool _isSyncing = false;
         private static Queue<PendingUpdate> _pendingUpdates = new Queue<PendingUpdate>();
+        /// <summary>The instances this session hid, and so shows again when it ends.</summary>
+        private static HashSet<Guid> _hiddenInstanceIds = new HashSet<Guid>();
 
         private static void OnIdle(object sender, EventArgs e)
         {
@@ -63,11 +65,11 @@ namespace SolneNia
             // Process all pending updates
             while(_pendingUpdates.Count > 0)
             {
-                var update = _pendingUpdates.Dequeue();
                 RhinoDoc doc = RhinoDoc.ActiveDoc;
                 // With no active document the loop stops and the remaining updates stay queued for
                 // the next Idle.
                 if (doc == null) return; 
+                var update = _pendingUpdates.Dequeue();
 
                 UpdateDefinitionAndPeers(doc, update.ProxyId, update.Data);
             }
@@ -81,6 +83,7 @@ namespace SolneNia
             IsActive = true;
             _proxyMap.Clear();
             _pendingUpdates.Clear();
+            _hiddenInstanceIds.Clear();
             
             // Ensure Idle is hooked
             RhinoApp.Idle += OnIdle;
@@ -110,6 +113,7 @@ namespace SolneNia
 
                     // 3. Hide the original instance
                     doc.Objects.Hide(instance, true);
+                    _hiddenInstanceIds.Add(instance.Id);
                 }
                 catch (Exception ex)
                 {
@@ -128,8 +132,8 @@ namespace SolneNia
         }
 
         /// <summary>
-        /// Ends the session without rewriting anything; definitions were already updated edit by
-        /// edit on Idle.
+        /// Ends the session; edits still queued are written first, the others were already written
+        /// edit by edit on Idle.
         /// </summary>
         public static void Disable(RhinoDoc doc)
         {
@@ -139,7 +143,8 @@ namespace SolneNia
             RhinoDoc.ReplaceRhinoObject -= OnReplaceObject;
             RhinoDoc.DeleteRhinoObject -= OnDeleteObject;
             RhinoApp.Idle -= OnIdle;
-            // Queued edits still waiting for Idle are dropped here.
+            // Queued edits still waiting for Idle are written now, before their proxies go.
+            OnIdle(null, EventArgs.Empty);
             _pendingUpdates.Clear();
 
             // Hide the HUD but keep the instance for later reuse
@@ -157,9 +162,9 @@ namespace SolneNia
 
             // Restore original instances (Unhide them)
             var settings = new ObjectEnumeratorSettings { ObjectTypeFilter = ObjectType.InstanceReference, HiddenObjects = true };
-            // Every hidden block instance is shown, including any that were hidden before the mode
-            // started.
-            var hiddenInstances = doc.Objects.GetObjectList(settings).ToList();
+            // Only the instances this session hid are shown; any that were hidden before the mode
+            // started stay hidden.
+            var hiddenInstances = doc.Objects.GetObjectList(settings).Where(o => _hiddenInstanceIds.Contains(o.Id)).ToList();
 
             foreach (var rhinoObj in hiddenInstances)
             {
@@ -310,9 +315,12 @@ namespace SolneNia
                 {
                     // This is the one we modified; take its attributes from the proxy
                     outGeoms.Add(newLocalGeom);
-                    // Attribute changes on the proxy, including the Normal mode and visibility
-                    // forced at creation, go into the definition.
-                    outAttrs.Add(proxyObj.Attributes.Duplicate());
+                    // Attribute changes on the proxy go into the definition, but not the Normal
+                    // mode and visibility forced at creation.
+                    var proxyAttributes = proxyObj.Attributes.Duplicate();
+                    proxyAttributes.Mode = objects[i].Attributes.Mode;
+                    proxyAttributes.Visible = objects[i].Attributes.Visible;
+                    outAttrs.Add(proxyAttributes);
                 }
                 else
                 {

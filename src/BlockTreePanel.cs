@@ -83,6 +83,16 @@ namespace SolneNia
       }
     }
 
+    protected override void Dispose(bool disposing)
+    {
+      // The events are static: a closed panel lets go of them, or it stays alive and rebuilding.
+      RhinoDoc.SelectObjects -= OnEvent;
+      RhinoDoc.DeselectObjects -= OnEvent;
+      RhinoDoc.DeselectAllObjects -= OnEvent;
+      RhinoApp.Idle -= OnIdle;
+      base.Dispose(disposing);
+    }
+
     private void OnInsertBlock(object sender, EventArgs e)
     {
       if (tree.SelectedItem is TreeGridItem item)
@@ -119,9 +129,9 @@ namespace SolneNia
        // Update _currentDoc based on sender if possible, to persist context when switching tabs
        if (sender is RhinoDoc doc) _currentDoc = doc;
        else if (RhinoDoc.ActiveDoc != null) _currentDoc = RhinoDoc.ActiveDoc;
-       else if (sender is RhinoObjectEventArgs objArgs) _currentDoc = objArgs.TheObject.Document;
-       else if (sender is RhinoObjectSelectionEventArgs selArgs) _currentDoc = selArgs.Document;
-       else if (sender is RhinoDeselectAllObjectsEventArgs deselArgs) _currentDoc = deselArgs.Document;
+       else if (e is RhinoObjectEventArgs objArgs) _currentDoc = objArgs.TheObject.Document;
+       else if (e is RhinoObjectSelectionEventArgs selArgs) _currentDoc = selArgs.Document;
+       else if (e is RhinoDeselectAllObjectsEventArgs deselArgs) _currentDoc = deselArgs.Document;
        
        TriggerUpdate();
     }

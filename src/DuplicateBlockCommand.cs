@@ -114,6 +114,8 @@ namespace SolneNia
                         // Reuse existing definition (By Reference)
                         subDefIndex = subInst.InstanceDefinition.Index;
                     }
+                    // A nested copy that failed fails this copy too.
+                    if (subDefIndex < 0) return -1;
                     
                     // Create new reference with the new definition index (or existing if reused)
                     var xform = subInst.InstanceXform;

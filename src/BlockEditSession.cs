@@ -30,7 +30,7 @@ namespace SolneNia
             /// Position in the definition's GetObjects() order; it only stays valid while that
             /// order and count stay the same.
             /// </summary>
-            public int ObjReqIndex; // Index of object within definition (to help identify it)
+            public int ObjectIndex; // Index of object within definition (to help identify it)
         }
 
         private static BlockEditHudConduit _hudConduit; 
@@ -237,7 +237,7 @@ namespace SolneNia
                         DefinitionIndex = def.Index,
                         OriginalInstanceId = instance.Id,
                         InstanceXform = xform,
-                        ObjReqIndex = i
+                        ObjectIndex = i
                     };
                 }
             }
@@ -299,7 +299,7 @@ namespace SolneNia
             newLocalGeom.Transform(inverseXform);
             
             // 3. Update the Definition
-            // We must replace the geometry at index data.ObjReqIndex
+            // We must replace the geometry at index data.ObjectIndex
             var definition = doc.InstanceDefinitions[data.DefinitionIndex];
             var objects = definition.GetObjects(); // RhinoObjects in definition
             
@@ -311,7 +311,7 @@ namespace SolneNia
             {
                 // Every other slot is copied unchanged, so the definition keeps its object count
                 // and order.
-                if (i == data.ObjReqIndex)
+                if (i == data.ObjectIndex)
                 {
                     // This is the one we modified; take its attributes from the proxy
                     outGeoms.Add(newLocalGeom);

@@ -135,8 +135,8 @@ public class BlockRefLinkCommand : Command
              
              // The definition name is used as-is, so characters not allowed in file names make
              // Write throw, and that block is reported and skipped.
-             string safeName = def.Name + ".3dm";
-             string filePath = Path.Combine(exportFolder, safeName);
+             string fileName = def.Name + ".3dm";
+             string filePath = Path.Combine(exportFolder, fileName);
              
              try
              {

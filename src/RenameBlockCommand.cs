@@ -147,13 +147,13 @@ namespace SolneNia
             // Children are renamed before their parent, so a parent's series lookup already sees
             // its children's new names.
             string prefix = customPrefix ?? def.Name; 
-            string desc = GenerateName(doc, def, bbox, prefix, x, y, z, series, unitName);
+            string newName = GenerateName(doc, def, bbox, prefix, x, y, z, series, unitName);
 
             // Skips the rename when the result is empty or differs only in letter case, which is
             // why an unchanged name counts as zero.
-            if (!string.IsNullOrWhiteSpace(desc) && !desc.Equals(def.Name, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(newName) && !newName.Equals(def.Name, StringComparison.OrdinalIgnoreCase))
             {
-                if (doc.InstanceDefinitions.Modify(def, desc, def.Description ?? "", true))
+                if (doc.InstanceDefinitions.Modify(def, newName, def.Description ?? "", true))
                 {
                     count++;
                     RhinoApp.WriteLine($"Renamed '{def.Name}'");

@@ -285,7 +285,6 @@ namespace SolneNia
             // Current World = LocalOld * InstanceXform
             // We want LocalNew in ProxyObj: ProxyObj * InverseInstanceXform = LocalNew
             
-            GeometryBase localGeom = proxyObj.Geometry;
             Transform inverseXform;
             // A singular instance transform, such as a scale of 0, cannot be undone, so the edit
             // is not written back.
@@ -295,7 +294,7 @@ namespace SolneNia
                 return;
             }
             
-            GeometryBase newLocalGeom = localGeom.Duplicate();
+            GeometryBase newLocalGeom = proxyObj.Geometry.Duplicate();
             newLocalGeom.Transform(inverseXform);
             
             // 3. Update the Definition

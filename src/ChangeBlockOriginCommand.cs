@@ -103,8 +103,7 @@ namespace SolneNia
             
             Transform toLocal = instObj.InstanceXform.TryGetInverse(out Transform tempInv) ? tempInv : Transform.Identity;
 
-            Transform cleanedXform = instObj.InstanceXform;
-            if (!cleanedXform.TryGetInverse(out Transform xform_inv))
+            if (!instObj.InstanceXform.TryGetInverse(out _))
             {
                 RhinoApp.WriteLine("Instance transform is not invertible (Singular). Cannot proceed.");
                 return Result.Failure;

@@ -34,8 +34,7 @@ namespace SolneNia
 
             foreach (var obj in instObjs)
             {
-                Transform currentXform = obj.InstanceXform;
-                DecomposeTransform(currentXform, out Transform rigid, out Transform distort);
+                DecomposeTransform(obj.InstanceXform, out Transform rigid, out Transform distort);
                 
                 // Instances group by definition and by their distortion matrix rounded to four
                 // decimals, so equally scaled instances share one new definition.
@@ -85,7 +84,7 @@ namespace SolneNia
                 {
                     // Each instance is re-added with its rigid part only, and the scaling now
                     // lives in the geometry.
-                    var id = doc.Objects.AddInstanceObject(newIdx, rigid, obj.Attributes);
+                    doc.Objects.AddInstanceObject(newIdx, rigid, obj.Attributes);
                     doc.Objects.Delete(obj);
                 }
             }
@@ -107,8 +106,6 @@ namespace SolneNia
              // frame stays orthogonal before it is normalised.
              vy = vy - (vy * vx) * vx;
              vy.Unitize();
-             // vz is not used; the Plane builds its own normal from vx and vy.
-             Vector3d vz = Vector3d.CrossProduct(vx, vy);
 
              var plane = new Plane(p, vx, vy);
              rigid = Transform.PlaneToPlane(Plane.WorldXY, plane);

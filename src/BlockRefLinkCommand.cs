@@ -140,7 +140,7 @@ public class BlockRefLinkCommand : Command
              
              try
              {
-                 // Step A: Export INCLUDING all dependencies as a standalone file
+                 // Export INCLUDING all dependencies as a standalone file
                  using var fileToExport = new File3dm();
                  var usedDefs = new HashSet<Guid>();
                  AddDefinitionToFile(doc, def, fileToExport, usedDefs);
